@@ -59,6 +59,6 @@ namespace SOLNOTEC.License
         /// <summary>
         /// Known bundle names. <see cref="SOLNOTECLicenseFiles.isBundle"/> is the membership test.
         /// </summary>
-        public static readonly string[] cBundles = { "" };
+        public static readonly string[] cBundles = { cToolkit };
         }
     }
