@@ -21,7 +21,7 @@ namespace SOLNOTEC.Tests
 
         public ControllerFolders()
         {
-            for (string dir = SOLNOTECLicensePaths.cDebug; dir != "/"; dir = Path.GetDirectoryName(dir))
+            for (string dir = SOLNOTECLicensePaths.cRoot; dir != "/"; dir = Path.GetDirectoryName(dir))
                 if (!Directory.Exists(dir)) created = dir;
             if (Directory.Exists(SOLNOTECLicensePaths.cRoot))
                 before.UnionWith(Directory.EnumerateFileSystemEntries(SOLNOTECLicensePaths.cRoot, "*", SearchOption.AllDirectories));

@@ -163,6 +163,7 @@ namespace SOLNOTEC.Tests
             Wait(() => debug.isOn);
             debug.Log("first");
             File.WriteAllText(Path.Combine(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll), "");
+            Thread.Sleep(1500);
             File.Delete(Path.Combine(SOLNOTECLicensePaths.cDebug, "SOLNOTEC"));
             Thread.Sleep(1500);
             Assert.True(debug.isOn);
