@@ -18,6 +18,7 @@ namespace SOLNOTEC.Support
 
         private readonly string     _folder;
         private readonly string     _name;
+        private readonly object     _lockObject = new object();   // guards the change of isSet
         private SOLNOTECPolling     _poll;
 
         /// <summary>True while the file exists.</summary>
@@ -42,7 +43,7 @@ namespace SOLNOTEC.Support
             bool present;
             try { present = SOLNOTECFile.Exists( _folder, _name ); }
             catch( Exception ex ) { onException?.Invoke( "check()", ex ); return; }
-            lock( this )
+            lock( _lockObject )
                 {
                 if( present == isSet ) return;
                 isSet = present;
