@@ -10,22 +10,18 @@ namespace SOLNOTEC.SDK.Extension
         #region Fields
 
         protected readonly ICPLLCOwner _ui;
-        protected readonly int _coverType;
-        protected readonly int _size;
         protected readonly string _item;
-        protected readonly int _number;
 
         #endregion Fields
 
         #region Constructors
 
+        /// <remarks>The cover type, size and number of buttons are how the UI draws the list; no list
+        /// here reads them.</remarks>
         public CPLLCSDKExtensionUIButtonList(ICPLLCOwner ui, int coverType, int size, string item, int number)
         {
             _ui = ui;
-            _coverType = coverType;
-            _size = size;
             _item = item;
-            _number = number;
         }
 
         #endregion Constructors
