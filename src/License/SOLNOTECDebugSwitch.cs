@@ -3,9 +3,9 @@
  * result of the alsoOn callback, and two flag files in the debug folder (one named after the
  * assembly, one named ALL). The constructor applies only the start flag; Start must follow to read
  * the driver version, start both file watchers and begin polling alsoOn. Every change funnels into
- * evaluate, which computes the combined state under a lock, prints and starts the Logger when it
- * turns on, and then calls onChanged. Dispose sets a flag first so late poll or file callbacks
- * return without acting.
+ * evaluate, which computes the combined state under a lock, prints, starts the Logger when it
+ * turns on and stops it when it turns off, and then calls onChanged. Dispose sets a flag first so
+ * late poll or file callbacks return without acting.
  */
 using System;
 using System.Reflection;
@@ -191,6 +191,7 @@ namespace SOLNOTEC.License
                 // Logger.Start is only reached on an off-to-on transition, so it is not called
                 // again while debug stays on.
                 if( on ) { logOn(); }       // off → on: start capturing
+                else { Logger.Stop(); }     // on → off: stop capturing
                 }
 
             // Called after the lock is released, so a slow handler does not hold up other

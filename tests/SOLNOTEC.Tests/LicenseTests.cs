@@ -168,8 +168,9 @@ namespace SOLNOTEC.Tests
             Thread.Sleep(1500);
             Assert.True(debug.isOn);
             File.Delete(Path.Combine(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll));
-            Wait(() => !debug.isOn);
+            Wait(() => { lock (changes) return changes.Count == 2; });
             Assert.False(debug.isOn);
+            debug.Log("after off");
             lock (changes) Assert.Equal(new[] { true, false }, changes);
             Assert.Equal(new[] { "first" }, shown);
         }
