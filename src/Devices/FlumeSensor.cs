@@ -7,7 +7,6 @@
  * into isAvailable, and it resolves the timezone that localNow uses.
  */
 using System;
-using System.Linq;
 using System.Globalization;
 using SOLNOTEC.BaseClass;
 

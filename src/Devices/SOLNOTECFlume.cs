@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Crestron.SimplSharp;
 
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Support;

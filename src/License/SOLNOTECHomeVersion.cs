@@ -9,8 +9,6 @@
 using System;
 using System.Text.RegularExpressions;
 using Crestron.SimplSharp;
-using SOLNOTEC.License;
-using SOLNOTEC.Support;
 
 namespace SOLNOTEC.License
     {
