@@ -74,13 +74,13 @@ namespace SOLNOTEC.Devices
                 DateTime now = sensor.localNow();
                 string uri = "users/" + userId + "/devices/" + sensor.ID + "/query";
                 var content = new Dictionary<string, object>() { { "queries", new[] {
-                    SweepRequest(sensor.ID, "flow", now.AddMinutes(-1), sensor.TimeZone),
-                    SweepRequest(sensor.ID, "today", now.Date, sensor.TimeZone),
-                    SweepRequest(sensor.ID, "month", new DateTime(now.Year, now.Month, 1), sensor.TimeZone) } } };
+                    MeasurementRequest(sensor.ID, "flow", now.AddMinutes(-1), sensor.TimeZone),
+                    MeasurementRequest(sensor.ID, "today", now.Date, sensor.TimeZone),
+                    MeasurementRequest(sensor.ID, "month", new DateTime(now.Year, now.Month, 1), sensor.TimeZone) } } };
                 var reply = CallApi(uri, proxy => proxy.postJSON<FlumeJSONReply<Dictionary<string, List<FlumeJSONValue>>>>(uri, content, 1));
                 if (reply == null) { success = false; continue; }
                 Dictionary<string, List<FlumeJSONValue>> data = reply.data?.FirstOrDefault();
-                if (data != null && sensor.applyUsage(FirstValue(data, "flow"), FirstValue(data, "today"), FirstValue(data, "month"))) onUpdate?.Invoke(sensor);
+                if (data != null && sensor.applyUsage(SumOfValues(data, "flow"), SumOfValues(data, "today"), SumOfValues(data, "month"))) onUpdate?.Invoke(sensor);
             }
             return success;
         }

@@ -310,7 +310,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Returns content for an instantaneous measurement query.</summary>
-        Dictionary<string, object> SweepRequest(string deviceId, string requestId, DateTime date, string zone)
+        Dictionary<string, object> MeasurementRequest(string deviceId, string requestId, DateTime date, string zone)
         {
             onConsole?.Invoke(ap.lc(556887664) + deviceId + ap.lc(556885241) + requestId);
             // The date is formatted with the invariant culture, so the request text does not
@@ -318,8 +318,8 @@ namespace SOLNOTEC.Devices
             return new Dictionary<string, object>() { { ap.lc(556887631), deviceId }, { ap.lc(556887644), requestId }, { ap.lc(556887585), date.ToString(ap.lc(556887797), CultureInfo.InvariantCulture) }, { ap.lc(556887610), zone }, { ap.lc(556887575), ap.lc(556886503) }, { ap.lc(556886509), ap.lc(556886513) } };
         }
 
-        /// <summary>Returns the sum of the readings in a sweep reply for a key, or null when it has none.</summary>
-        double? FirstValue(Dictionary<string, List<FlumeJSONValue>> data, string key)
+        /// <summary>Returns the sum of the readings in a measurement reply for a key, or null when it has none.</summary>
+        double? SumOfValues(Dictionary<string, List<FlumeJSONValue>> data, string key)
         {
             onConsole?.Invoke(ap.lc(556886467) + key);
             // A missing key, a null list and an empty list all give null, keeping "no data" apart
