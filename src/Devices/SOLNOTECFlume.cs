@@ -147,10 +147,10 @@ namespace SOLNOTEC.Devices
                 // The old client is disposed and swapped under sync, so a request holding the lock
                 // finishes with the old client before the swap.
                 lock (sync) { http?.Dispose(); http = proxy; }
-                // Refresh must come first because the later queries need its tokens. Only login
+                // Login must come first because the later queries need its tokens. Only login
                 // and device discovery can fail Link; notification and measurement results are
                 // ignored.
-                if (!Refresh() || !UpdateDevices()) { onEnd?.Invoke(); return false; }
+                if (!Login() || !UpdateDevices()) { onEnd?.Invoke(); return false; }
                 UpdateNotifications();
                 UpdateMeasurements();
                 refreshCount = 0;
@@ -184,7 +184,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Exchanges configured credentials for access and refresh tokens.</summary>
-        bool Refresh()
+        bool Login()
         {
             onConsole?.Invoke(ap.lc(556887303) + configuredUser);
             lock (sync)
@@ -204,7 +204,7 @@ namespace SOLNOTEC.Devices
             {
                 if (http == null) return false;
                 // With no refresh token, the exchange is skipped and control goes straight to a
-                // full Refresh.
+                // full Login.
                 if (currentRefreshToken.Length > 0)
                 {
                     var request = new Dictionary<string, object>() { { ap.lc(556887400), ap.lc(556887241) }, { ap.lc(556887241), currentRefreshToken }, { ap.lc(556887368), configuredClient }, { ap.lc(556887384), configuredSecret } };
@@ -213,12 +213,12 @@ namespace SOLNOTEC.Devices
                     if (http.Succeeded && TryAuthenticate(reply, ap.lc(556887205))) return true;
                     // No answer or a rate-limit outcome returns false without trying a full login,
                     // and records isOnline and rateLimited. Other failures, such as a rejected
-                    // refresh token, fall through to Refresh.
+                    // refresh token, fall through to Login.
                     if (!http.Answered || http.Outcome == HttpOutcome.Later) { isOnline = http.Answered; rateLimited = http.Outcome == HttpOutcome.Later; if (!http.Answered) onError?.Invoke(ap.lc(556887209) + http.NoAnswerReason + ap.lc(556887180)); return false; }
                 }
             }
-            // Runs after the lock is released; Refresh takes sync again itself.
-            return Refresh();
+            // Runs after the lock is released; Login takes sync again itself.
+            return Login();
         }
 
         /// <summary>Decodes the payload segment of an access token.</summary>
