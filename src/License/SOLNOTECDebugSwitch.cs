@@ -55,7 +55,7 @@ namespace SOLNOTEC.License
         private object  _lockObject = new object();     // guards the on/off transition boundary
 
         //auxiliary variables
-        private SOLNOTECPolling  _poll;                    // SOLNOTECPolling
+        private SOLNOTECPolling  _poll;
         /// <summary>
         /// Starts false, so a first poll that returns false causes no evaluation.
         /// </summary>
